@@ -7,7 +7,7 @@ namespace BraraTro;
 
 internal sealed class SettingsStore
 {
-    private static readonly string SettingsDirectory = Path.Combine(
+    internal static readonly string SettingsDirectory = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "Velmeza");
 
@@ -24,7 +24,7 @@ internal sealed class SettingsStore
             return settings;
         }
 
-        await using var stream = File.OpenRead(SettingsPath);
+        using var stream = File.OpenRead(SettingsPath);
         var loaded = await JsonSerializer.DeserializeAsync(stream, JsonContext.Default.AppSettings);
         return loaded ?? new AppSettings();
     }
@@ -32,7 +32,7 @@ internal sealed class SettingsStore
     public async Task SaveAsync(AppSettings settings)
     {
         Directory.CreateDirectory(SettingsDirectory);
-        await using var stream = File.Create(SettingsPath);
+        using var stream = File.Create(SettingsPath);
         await JsonSerializer.SerializeAsync(stream, settings, JsonContext.Default.AppSettings);
     }
 }
