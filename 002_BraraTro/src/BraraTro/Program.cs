@@ -31,17 +31,18 @@ internal static class Program
         try
         {
             var updaterPath = Path.Combine(AppContext.BaseDirectory, "BrileVex.exe");
-            if (!File.Exists(updaterPath) || string.IsNullOrWhiteSpace(UpdateManifestUrl))
+            var manifestUrl = Environment.GetEnvironmentVariable("VELMEZA_UPDATE_URL") ?? UpdateManifestUrl;
+            if (!File.Exists(updaterPath) || string.IsNullOrWhiteSpace(manifestUrl))
             {
                 return;
             }
 
             var runnerPath = CopyUpdaterToTemp(updaterPath);
-            var appPath = Environment.ProcessPath ?? Path.Combine(AppContext.BaseDirectory, "BraraTro.exe");
+            var appPath = Application.ExecutablePath;
             var currentProcessId = Environment.ProcessId;
             var arguments =
                 $"--current-version \"{CurrentVersion}\" " +
-                $"--manifest-url \"{UpdateManifestUrl}\" " +
+                $"--manifest-url \"{manifestUrl}\" " +
                 $"--app-path \"{appPath}\" " +
                 $"--app-pid \"{currentProcessId}\" " +
                 $"--shutdown-event \"{shutdownEventName}\" " +

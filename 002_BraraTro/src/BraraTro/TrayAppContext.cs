@@ -100,11 +100,14 @@ internal sealed class TrayAppContext : ApplicationContext
     }
 
     private static void ShowMyTicketsPlaceholder()
-        => System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-        {
-            FileName = "https://ticket.example",
-            UseShellExecute = true
-        });
+        => System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+            // Mono's shell execute never hands a URL on to xdg-open, so there xdg-open is started by name.
+            ? new System.Diagnostics.ProcessStartInfo("xdg-open", "https://ticket.example")
+            : new System.Diagnostics.ProcessStartInfo
+            {
+                FileName = "https://ticket.example",
+                UseShellExecute = true
+            });
 
     private static bool IsAccessDenied(ApiException ex)
         => ex.StatusCode == System.Net.HttpStatusCode.Forbidden;
