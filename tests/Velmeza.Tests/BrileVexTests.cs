@@ -26,7 +26,7 @@ public sealed class UpdaterTests(StubServer stub)
         }
 
         File.WriteAllText(Path.Combine(_stub.UpdatesFolder, "update-newer.json"), "{\"Version\":\"1.1.8\",\"Url\":\"app-1.1.8.zip\"}");
-        using var app = Process.Start("sleep", "1")!;
+        using var app = Process.Start("sleep", "30")!;
         var shutdownEventName = $"Local\\Velmeza.Tests.{Guid.NewGuid():N}";
         using var shutdownEvent = new EventWaitHandle(false, EventResetMode.ManualReset, shutdownEventName);
         var updater = new Updater(Arguments("update-newer.json", appPath, app.Id, shutdownEventName));
@@ -45,6 +45,7 @@ public sealed class UpdaterTests(StubServer stub)
         }));
 
         Assert.True(shutdownEvent.WaitOne(0));
+        Assert.True(app.HasExited);
         Assert.Equal("1.1.8", File.ReadAllText(Path.Combine(appFolder, "version.txt")));
         Assert.Equal("yeni", File.ReadAllText(Path.Combine(appFolder, "assets", "readme.txt")));
         var started = Path.Combine(appFolder, "started.txt");

@@ -126,25 +126,32 @@ internal sealed class Updater
             }
         }
 
+        Process app;
         try
         {
-            using var app = Process.GetProcessById(int.Parse(Argument("app-pid")));
-            if (app.WaitForExit(5000))
-            {
-                return;
-            }
+            app = Process.GetProcessById(int.Parse(Argument("app-pid")));
         }
         catch (ArgumentException)
         {
             return;
         }
 
-        foreach (var process in Process.GetProcessesByName(Argument("process-name")))
+        if (app.WaitForExit(5000))
+        {
+            app.Dispose();
+            return;
+        }
+
+        // Under Mono another process is neither waited for nor found by its exe's name, so the app is also ended by its id.
+        foreach (var process in Process.GetProcessesByName(Argument("process-name")).Prepend(app))
         {
             using (process)
             {
-                process.Kill();
-                process.WaitForExit(5000);
+                if (!process.HasExited)
+                {
+                    process.Kill();
+                    process.WaitForExit(5000);
+                }
             }
         }
     }
