@@ -10,8 +10,7 @@ internal sealed class ApiClient
     private const string DefaultBaseUrl = "https://ticket.example/";
     private static readonly HttpClient HttpClient = new()
     {
-        BaseAddress = new Uri((Environment.GetEnvironmentVariable("VELMEZA_API_URL") ?? DefaultBaseUrl).TrimEnd('/') + "/"),
-        Timeout = TimeSpan.FromSeconds(100)
+        BaseAddress = new Uri((Environment.GetEnvironmentVariable("VELMEZA_API_URL") ?? DefaultBaseUrl).TrimEnd('/') + "/")
     };
 
     public Task<OtpSendResponse> SendEmailOtpAsync(string email)
