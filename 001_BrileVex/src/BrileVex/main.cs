@@ -115,7 +115,7 @@ internal sealed class Updater
         return packagePath;
     }
 
-    // Asks the app to close through its shutdown event; ends it by name when it has not closed after a short wait.
+    // Asks the app to close through its shutdown event; when it has not closed after a short wait, ends it and the processes of its name.
     private void CloseApp()
     {
         if (EventWaitHandle.TryOpenExisting(Argument("shutdown-event"), out var shutdownEvent))
