@@ -31,18 +31,7 @@ public sealed class UpdaterTests(StubServer stub)
         using var shutdownEvent = new EventWaitHandle(false, EventResetMode.ManualReset, shutdownEventName);
         var updater = new Updater(Arguments("update-newer.json", appPath, app.Id, shutdownEventName));
 
-        var manifest = await updater.FindNewerVersionAsync();
-        Assert.NotNull(manifest);
-        Assert.True(TestEnvironment.RunMessageLoop(() =>
-        {
-            var form = new UpdateProgressForm();
-            form.Shown += async (_, _) =>
-            {
-                await updater.InstallAsync(manifest!, form);
-                form.Close();
-            };
-            return new ApplicationContext(form);
-        }));
+        await InstallAsync(updater);
 
         Assert.True(shutdownEvent.WaitOne(0));
         Assert.True(app.HasExited);
@@ -57,6 +46,23 @@ public sealed class UpdaterTests(StubServer stub)
         Assert.True(File.Exists(started));
     }
 
+    [Fact]
+    public async Task APackageEntryOutsideTheAppFolder_IsNotWritten()
+    {
+        var appFolder = TestEnvironment.CreateTempFolder();
+        var outsideName = $"{Guid.NewGuid():N}.txt";
+        using (var package = ZipFile.Open(Path.Combine(_stub.UpdatesFolder, "app-1.1.9.zip"), ZipArchiveMode.Create))
+        {
+            WriteEntry(package, $"../{outsideName}", "dışarı");
+        }
+
+        File.WriteAllText(Path.Combine(_stub.UpdatesFolder, "update-outside.json"), "{\"Version\":\"1.1.9\",\"Url\":\"app-1.1.9.zip\"}");
+
+        await InstallAsync(new Updater(Arguments("update-outside.json", Path.Combine(appFolder, "app.sh"), int.MaxValue, "unused")));
+
+        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(appFolder)!, outsideName)));
+    }
+
     [Theory]
     [InlineData("update-same.json")]
     [InlineData("no-such-manifest.json")]
@@ -65,6 +71,22 @@ public sealed class UpdaterTests(StubServer stub)
         File.WriteAllText(Path.Combine(_stub.UpdatesFolder, "update-same.json"), "{\"Version\":\"1.1.7\",\"Url\":\"app-1.1.7.zip\"}");
 
         Assert.Null(await new Updater(Arguments(manifestName, "/nowhere/app.sh", 0, "unused")).FindNewerVersionAsync());
+    }
+
+    private static async Task InstallAsync(Updater updater)
+    {
+        var manifest = await updater.FindNewerVersionAsync();
+        Assert.NotNull(manifest);
+        Assert.True(TestEnvironment.RunMessageLoop(() =>
+        {
+            var form = new UpdateProgressForm();
+            form.Shown += async (_, _) =>
+            {
+                await updater.InstallAsync(manifest!, form);
+                form.Close();
+            };
+            return new ApplicationContext(form);
+        }));
     }
 
     private string[] Arguments(string manifestName, string appPath, int appPid, string shutdownEventName) =>

@@ -156,13 +156,19 @@ internal sealed class Updater
         }
     }
 
-    // The package is a zip of the app's folder.
+    // The package is a zip of the app's folder; an entry that would land outside it stops the install.
     private static void Extract(string packagePath, string appFolder)
     {
         using var archive = ZipFile.OpenRead(packagePath);
+        var folderPrefix = Path.GetFullPath(appFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         foreach (var entry in archive.Entries.Where(entry => entry.Name.Length > 0))
         {
-            var targetPath = Path.Combine(appFolder, entry.FullName);
+            var targetPath = Path.GetFullPath(Path.Combine(appFolder, entry.FullName));
+            if (!targetPath.StartsWith(folderPrefix, StringComparison.Ordinal))
+            {
+                throw new IOException($"Paketteki dosya uygulama klasörünün dışında: {entry.FullName}");
+            }
+
             Directory.CreateDirectory(Path.GetDirectoryName(targetPath)!);
             entry.ExtractToFile(targetPath, overwrite: true);
         }
