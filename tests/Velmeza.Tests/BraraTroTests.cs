@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Reflection;
 using System.Text.Json;
 using BraraTro;
 using Xunit;
@@ -49,6 +50,30 @@ public sealed class ApiClientTests(StubServer stub)
         Assert.Equal("hata kaydi", File.ReadAllText(Path.Combine(ticketFolder, "log.txt")));
         Assert.Equal(new byte[] { 137, 80, 78, 71 }, File.ReadAllBytes(Path.Combine(ticketFolder, "ekran.png")));
         Assert.Equal("<div>Birinci satir</div>", File.ReadAllText(Path.Combine(ticketFolder, "description.html")));
+    }
+
+    // The tray app's own sending, refused for an unregistered address: its message is dismissed and the progress dialog must close.
+    [Fact]
+    public void ARefusedTicket_ClosesItsProgressDialog()
+    {
+        Assert.True(TestEnvironment.RunMessageLoop(() =>
+        {
+            var context = new TrayAppContext();
+            var dismiss = new System.Windows.Forms.Timer { Interval = 300 };
+            dismiss.Tick += (_, _) => Application.OpenForms.Cast<Form>().Where(form => form is not TicketProgressForm).ToList().ForEach(form => form.Close());
+            var send = new System.Windows.Forms.Timer { Interval = 300 };
+            send.Tick += (_, _) =>
+            {
+                send.Dispose();
+                dismiss.Start();
+                typeof(TrayAppContext).GetMethod("CreateTicketWithProgressAsync", BindingFlags.Instance | BindingFlags.NonPublic)!
+                    .Invoke(context, ["kayitsiz@example.com", "Yazici", "Birinci satir", Array.Empty<string>()]);
+                dismiss.Dispose();
+                context.ExitThread();
+            };
+            send.Start();
+            return context;
+        }, 15000));
     }
 }
 

@@ -62,7 +62,7 @@ internal sealed class TicketProgressForm : Form
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
-        if (!_okButton.Enabled && e.CloseReason == CloseReason.UserClosing)
+        if (!_okButton.Enabled && DialogResult == DialogResult.None && e.CloseReason == CloseReason.UserClosing)
         {
             e.Cancel = true;
             return;

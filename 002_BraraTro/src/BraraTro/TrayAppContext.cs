@@ -289,12 +289,12 @@ internal sealed class TrayAppContext : ApplicationContext
             }
             catch (ApiException ex) when (IsAccessDenied(ex))
             {
-                progressForm.Close();
+                progressForm.DialogResult = DialogResult.Cancel;
                 ShowAccessDeniedMessage(ex);
             }
             catch (Exception ex)
             {
-                progressForm.Close();
+                progressForm.DialogResult = DialogResult.Cancel;
                 MessageBox.Show(ex.Message, "Velmeza", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         };
