@@ -74,7 +74,9 @@ internal sealed class SplashForm : Form
             return;
         }
 
-        _splashImage = Image.FromStream(imageStream);
+        // The image is copied, since one read from a stream needs that stream open for as long as it is drawn.
+        using var streamImage = Image.FromStream(imageStream);
+        _splashImage = new Bitmap(streamImage);
         ClientSize = _splashImage.Size;
     }
 }
