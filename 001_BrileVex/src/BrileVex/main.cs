@@ -166,7 +166,7 @@ internal sealed class Updater
             var targetPath = Path.GetFullPath(Path.Combine(appFolder, entry.FullName));
             if (!targetPath.StartsWith(folderPrefix, StringComparison.Ordinal))
             {
-                throw new IOException($"Paketteki dosya uygulama klasörünün dışında: {entry.FullName}");
+                throw new IOException($"Paketteki dosya klasörün dışında: {entry.FullName}");
             }
 
             Directory.CreateDirectory(Path.GetDirectoryName(targetPath)!);
