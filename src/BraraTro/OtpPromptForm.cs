@@ -21,7 +21,7 @@ internal sealed class OtpPromptForm : Form
         Font = new Font("Segoe UI", 10F);
         BackColor = Color.White;
 
-        _otpBoxes = Enumerable.Range(0, 6).Select(index => CreateOtpTextBox(index)).ToArray();
+        _otpBoxes = Enumerable.Range(0, 6).Select(CreateOtpTextBox).ToArray();
 
         var titleLabel = new Label
         {
@@ -47,7 +47,7 @@ internal sealed class OtpPromptForm : Form
             Margin = Padding.Empty,
             Padding = Padding.Empty
         };
-        otpLayoutPanel.Controls.AddRange(_otpBoxes.Select(CreateOtpContainer).Cast<Control>().ToArray());
+        otpLayoutPanel.Controls.AddRange(_otpBoxes.Select(CreateOtpContainer).ToArray());
 
         var verifyButton = new Button
         {
