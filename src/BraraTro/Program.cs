@@ -38,13 +38,11 @@ internal static class Program
             }
 
             var runnerPath = CopyUpdaterToTemp(updaterPath);
-            var appPath = Application.ExecutablePath;
-            var currentProcessId = Environment.ProcessId;
             var arguments =
                 $"--current-version \"{CurrentVersion}\" " +
                 $"--manifest-url \"{manifestUrl}\" " +
-                $"--app-path \"{appPath}\" " +
-                $"--app-pid \"{currentProcessId}\" " +
+                $"--app-path \"{Application.ExecutablePath}\" " +
+                $"--app-pid \"{Environment.ProcessId}\" " +
                 $"--shutdown-event \"{shutdownEventName}\" " +
                 "--process-name \"BraraTro\"";
 

@@ -88,10 +88,9 @@ internal sealed class TicketForm : Form
             if (eventArgs.KeyCode == Keys.Enter)
             {
                 eventArgs.SuppressKeyPress = true;
-                var textBox = _descriptionTextBox;
-                var lineBreakPosition = textBox.SelectionStart;
-                textBox.Text = textBox.Text.Insert(lineBreakPosition, Environment.NewLine);
-                textBox.SelectionStart = lineBreakPosition + Environment.NewLine.Length;
+                var lineBreakPosition = _descriptionTextBox.SelectionStart;
+                _descriptionTextBox.Text = _descriptionTextBox.Text.Insert(lineBreakPosition, Environment.NewLine);
+                _descriptionTextBox.SelectionStart = lineBreakPosition + Environment.NewLine.Length;
             }
         };
 

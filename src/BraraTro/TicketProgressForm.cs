@@ -73,8 +73,7 @@ internal sealed class TicketProgressForm : Form
 
     public void ReportProgress(int value, string? statusText = null)
     {
-        var normalized = Math.Clamp(value, _progressBar.Minimum, _progressBar.Maximum);
-        _progressBar.Value = normalized;
+        _progressBar.Value = Math.Clamp(value, _progressBar.Minimum, _progressBar.Maximum);
 
         if (!string.IsNullOrWhiteSpace(statusText))
         {
