@@ -30,7 +30,7 @@ internal sealed class TrayAppContext : ApplicationContext
 
         var menu = new ContextMenuStrip();
         menu.Items.Add("Ticket Ac", null, async (_, _) => await HandleCreateTicketAsync());
-        menu.Items.Add("Mevcut Ticketlarim", null, (_, _) => ShowMyTicketsPlaceholder());
+        menu.Items.Add("Mevcut Ticketlarim", null, (_, _) => OpenMyTicketsPage());
         menu.Items.Add("Exit", null, (_, _) => ExitThread());
 
         _notifyIcon = new NotifyIcon
@@ -99,7 +99,7 @@ internal sealed class TrayAppContext : ApplicationContext
         }
     }
 
-    private static void ShowMyTicketsPlaceholder()
+    private static void OpenMyTicketsPage()
         => System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
             // Mono's shell execute never hands a URL on to xdg-open, so there xdg-open is started by name.
             ? new System.Diagnostics.ProcessStartInfo("xdg-open", "https://ticket.example")
